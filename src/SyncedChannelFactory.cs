@@ -28,15 +28,17 @@ namespace solbeBex.Client.Communication
 
         public T CreateSyncedChannel()
         {
-            //create typebuilder
-            var typeBuilder = CreateTypeBuilder();
+            // The proxy type depends only on T, so it is emitted once and then reused.
+            if (proxyType == null)
+            {
+                //create typebuilder
+                var typeBuilder = CreateTypeBuilder();
 
-            var interfaceType = typeof(T);
-            GenerateMethods(interfaceType, typeBuilder);
+                var interfaceType = typeof(T);
+                GenerateMethods(interfaceType, typeBuilder);
 
-            // Each call emits a new dynamic assembly and type, so the proxy type is rebuilt every
-            // time; no type is cached.
-            var proxyType = typeBuilder.CreateType();
+                proxyType = typeBuilder.CreateType();
+            }
 
             //create instance
             var syncedProxy = (T)proxyType.GetConstructor(Type.EmptyTypes).Invoke(new object[] { });
@@ -148,5 +150,6 @@ namespace solbeBex.Client.Communication
 
         private readonly IClientChannel asyncProxy;
         private Type asyncProxyType;
+        private static Type proxyType;
     }
 }

@@ -25,12 +25,15 @@ namespace solbeBex.Client.Communication.Tests
         [Fact]
         public void SyncedProxyCallsTheServiceThroughTheAsyncChannel()
         {
-            var proxy = new SyncedChannelFactory<IText>(client.InnerChannel).CreateSyncedChannel();
+            var factory = new SyncedChannelFactory<IText>(client.InnerChannel);
+            var proxy = factory.CreateSyncedChannel();
 
             Assert.Equal("ABC", proxy.Upper("abc"));
             Assert.Equal(5, proxy.Add(2, 3));
             proxy.Store("kept");
             Assert.Equal("kept", proxy.Fetch());
+            // The proxy type is emitted once, not again on each call.
+            Assert.Same(proxy.GetType(), factory.CreateSyncedChannel().GetType());
         }
 
         [Fact]
