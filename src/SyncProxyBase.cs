@@ -22,9 +22,7 @@ namespace solbeBex.Client.Communication
         /// </summary>
         public object SyncCallAsyncProxy(string methodName, object[] args)
         {
-            var self = this as SyncProxyBase;
-
-            var asyncProxy = self.BaseAsyncProxy;
+            var asyncProxy = BaseAsyncProxy;
             var asyncProxyType = asyncProxy.GetType();
 
             var beginMethod = asyncProxyType.GetMethod("Begin" + methodName);
