@@ -72,7 +72,7 @@ namespace solbeBex.Client.Communication
 
                 ILGenerator ilGenerator = method.GetILGenerator();
 
-                ilGenerator.DeclareLocal(typeof(object[])); ;
+                ilGenerator.DeclareLocal(typeof(object[]));
                 int argsCount = methodInfo.GetParameters().Length;
 
                 ilGenerator.Emit(OpCodes.Nop);
@@ -86,7 +86,6 @@ namespace solbeBex.Client.Communication
 
                 for (int i = 0; i < methodInfo.GetParameters().Length; i++)
                 {
-                    var argType = methodInfo.GetParameters()[i];
                     ilGenerator.Emit(OpCodes.Ldloc_0);
                     ilGenerator.Emit(OpCodes.Ldc_I4, i);
 
