@@ -68,7 +68,7 @@ namespace solbeBex.Client.Communication
 
                 // For a method that is new on the TypeBuilder this returns the method itself, so
                 // it is what gets mapped to the interface method below.
-                MethodInfo baseConstructor = method.GetBaseDefinition();
+                MethodInfo baseDefinition = method.GetBaseDefinition();
 
                 ILGenerator ilGenerator = method.GetILGenerator();
 
@@ -123,14 +123,14 @@ namespace solbeBex.Client.Communication
 
                 // Binds the emitted method to the interface method with the same name and
                 // signature.
-                typeBuilder.DefineMethodOverride(baseConstructor, methodInfo);
+                typeBuilder.DefineMethodOverride(baseDefinition, methodInfo);
             }
         }
 
         private TypeBuilder CreateTypeBuilder()
         {
-            AssemblyName asmblyName = new AssemblyName("jServiceAssembly");
-            AssemblyBuilder asmBuilder = AppDomain.CurrentDomain.DefineDynamicAssembly(asmblyName, AssemblyBuilderAccess.Run);
+            AssemblyName assemblyName = new AssemblyName("jServiceAssembly");
+            AssemblyBuilder asmBuilder = AppDomain.CurrentDomain.DefineDynamicAssembly(assemblyName, AssemblyBuilderAccess.Run);
 
             ModuleBuilder modBuilder = asmBuilder.DefineDynamicModule("AloneModule");
             Type interfaceType = typeof(T);
